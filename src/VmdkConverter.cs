@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using Torrenix.Vmdk;
 using Torrenix.Vhd;
+using DiskInfo = Torrenix.Vmdk.DiskInfo;
 
 namespace Torrenix.VmdkConvert {
     public sealed class VmdkConverter {
@@ -111,9 +112,8 @@ namespace Torrenix.VmdkConvert {
                     // Convert the time difference between the two clock values to seconds and divide by the block size to arrive
                     // at a sector-by-sector performance value. The equation's rather ugly, but trust me, it works.
                     _SecondsPerSector = (((double)(Finish - Start)) / ((double)Frequency)) / ((double)_BlockSize);
-                    // This holds the first sector of the block just copied, so after the block at
-                    // 0 it is still 0.
-                    _ConvertedSectors = Sector;
+                    // Record the number of sectors copied so far
+                    _ConvertedSectors = Math.Min(Sector + _BlockSize, VmdkInfo.Capacity);
                 }
 
                 // Close both files
