@@ -112,7 +112,7 @@ namespace Torrenix.Vmdk {
 
         // Reads a grain directory or grain table entry
         private static long ReadEntry(FileStream file, long offset) {
-            byte[] Entry = new byte[4];
+            Span<byte> Entry = stackalloc byte[4];
             file.Position = offset;
             file.ReadExactly(Entry);
             return BitConverter.ToUInt32(Entry);

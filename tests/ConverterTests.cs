@@ -8,6 +8,8 @@ public sealed class ConverterTests : IDisposable {
     private readonly String _Dir = Directory.CreateTempSubdirectory().FullName;
     private readonly VmdkConverter _Converter = new VmdkConverter();
 
+    private String Output => Path.Combine(_Dir, "out.vhd");
+
     public void Dispose() {
         Directory.Delete(_Dir, true);
     }
@@ -19,8 +21,8 @@ public sealed class ConverterTests : IDisposable {
 
     // Converts 'source'; the VHD must hold sparse.vmdk's data, 'flat', zeros to 'sectors', a fixed disk's footer
     private void Convert(String source, int sectors, byte[] flat) {
-        _Converter.Convert(source, Path.Combine(_Dir, "out.vhd"));
-        byte[] Vhd = File.ReadAllBytes(Path.Combine(_Dir, "out.vhd")), Data = new byte[sectors * 512];
+        _Converter.Convert(source, Output);
+        byte[] Vhd = File.ReadAllBytes(Output), Data = new byte[sectors * 512];
         // sparse.vmdk: qemu-img's copy of 2500 sectors, zero but in grains 1, 10 and 19
         for (int Offset = 0; Offset < 2500 * 512; Offset++) {
             Data[Offset] = (byte)((Offset / 65536) % 9 == 1 ? Offset % 253 + 1 : 0);
@@ -49,7 +51,7 @@ public sealed class ConverterTests : IDisposable {
     // Converts a ZERO disk of 'sectors' on another thread
     private Thread Start(int sectors) {
         String Source = Write("z.vmdk", "RW " + sectors + " ZERO");
-        Thread Worker = new Thread(() => _Converter.Convert(Source, Path.Combine(_Dir, "out.vhd")));
+        Thread Worker = new Thread(() => _Converter.Convert(Source, Output));
         Worker.Start();
         return Worker;
     }
@@ -72,16 +74,16 @@ public sealed class ConverterTests : IDisposable {
         Worker.Join();
         Assert.True(_Converter.Aborted);
         Assert.True(_Converter.ConvertedSectors < _Converter.TotalSectors);
-        Assert.False(File.Exists(Path.Combine(_Dir, "out.vhd")));
+        Assert.False(File.Exists(Output));
     }
 
     [Fact]
     public void MissingOrNonVmdkSourceThrows() {
-        Assert.Throws<FileNotFoundException>(() => _Converter.Convert(Path.Combine(_Dir, "none"), "out.vhd"));
+        Assert.Throws<FileNotFoundException>(() => _Converter.Convert(Path.Combine(_Dir, "none"), Output));
         Assert.False(_Converter.IsRunning);
         foreach (String Text in new[] { "not a disk", "RW 9 SPARSE \"a.vmdk\"", "RW 9 SESPARSE \"a.vmdk\"" }) {
-            Assert.Throws<InvalidDataException>(() => _Converter.Convert(Write("a.vmdk", Text), "out.vhd"));
+            Assert.Throws<InvalidDataException>(() => _Converter.Convert(Write("a.vmdk", Text), Output));
         }
-        Assert.False(File.Exists("out.vhd"));
+        Assert.False(File.Exists(Output));
     }
 }
