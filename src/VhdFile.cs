@@ -28,7 +28,7 @@ namespace Torrenix.Vhd {
 
         // Closes the file
         public static void CloseVhd(DiskInfo info) {
-            info.Disk.Dispose();
+            info.Disk?.Dispose();
         }
     }
 }

@@ -27,16 +27,21 @@ namespace Torrenix.VmdkConvert {
         private uint _BlockSize = 1024;
 
         // Indicates whether a conversion operation is running
-        private bool _Running = true;
+        private bool _Running = false;
 
         // Indicates the speed, in seconds per sector, of the most recent read/write operation
         private double _SecondsPerSector = 0;
 
         // Indicates whether an ongoing conversion operation should be aborted
-        private bool _Abort = false;
+        private volatile bool _Abort = false;
 
         // Converts the VMDK file specified by 'sourceFile' to the VHD file specified by 'destinationFile'
         public void Convert(String sourceFile, String destinationFile) {
+            // Create a structure containing (among other things) the number of 512-byte blocks 
+            // in the source file (the bit that actually contains useful data - i.e., the virtual disk itself, 
+            // not all its accoutrements)
+            DiskInfo VmdkInfo = new DiskInfo();
+            Torrenix.Vhd.DiskInfo VhdInfo = new Torrenix.Vhd.DiskInfo();
             try {
                 // Record the fact that we are running
                 _Running = true;
@@ -48,17 +53,12 @@ namespace Torrenix.VmdkConvert {
                 long Frequency;
                 QueryPerformanceFrequency(out Frequency);
 
-                // Create a structure containing (among other things) the number of 512-byte blocks 
-                // in the source file (the bit that actually contains useful data - i.e., the virtual disk itself, 
-                // not all its accoutrements)
                 long Start, Finish;
-                DiskInfo VmdkInfo = new DiskInfo();
 
                 // Try to open the VMDK file
                 VmdkFile.OpenVmdk(sourceFile, VmdkInfo);
 
                 // Create a new fixed VHD file into which to put the processed data
-                Torrenix.Vhd.DiskInfo VhdInfo = new Torrenix.Vhd.DiskInfo();
                 // The fixed output has the same sector count as the source, so every source sector
                 // has a matching place at the same index.
                 VhdFile.CreateVhd(VhdType.Fixed, VmdkInfo.Capacity, destinationFile, null, VhdInfo);
@@ -109,9 +109,9 @@ namespace Torrenix.VmdkConvert {
                     // Retrieve the current PC clock value once again
                     QueryPerformanceCounter(out Finish);
 
-                    // Convert the time difference between the two clock values to seconds and divide by the block size to arrive
+                    // Convert the time difference between the two clock values to seconds and divide by the sectors copied to arrive
                     // at a sector-by-sector performance value. The equation's rather ugly, but trust me, it works.
-                    _SecondsPerSector = (((double)(Finish - Start)) / ((double)Frequency)) / ((double)_BlockSize);
+                    _SecondsPerSector = (((double)(Finish - Start)) / ((double)Frequency)) / ((double)Math.Min(_BlockSize, VmdkInfo.Capacity - Sector));
                     // Record the number of sectors copied so far
                     _ConvertedSectors = Math.Min(Sector + _BlockSize, VmdkInfo.Capacity);
                 }
@@ -119,6 +119,11 @@ namespace Torrenix.VmdkConvert {
                 // Close both files
                 VhdFile.CloseVhd(VhdInfo);
                 VmdkFile.CloseVmdk(VmdkInfo);
+            } catch {
+                // Close whatever a failed step left open
+                VhdFile.CloseVhd(VhdInfo);
+                VmdkFile.CloseVmdk(VmdkInfo);
+                throw;
             } finally {
                 // Runs even when opening or creating a file throws, so IsRunning never stays true
                 // after Convert returns.

@@ -58,6 +58,7 @@ public sealed class ConverterTests : IDisposable {
 
     [Fact]
     public void ReportsProgress() {
+        Assert.False(_Converter.IsRunning);
         Thread Worker = Start(200000);
         for (uint Last = 0; Worker.IsAlive; Last = _Converter.ConvertedSectors) {
             Assert.InRange(_Converter.ConvertedSectors, Last, 200000u);
@@ -85,5 +86,7 @@ public sealed class ConverterTests : IDisposable {
             Assert.Throws<InvalidDataException>(() => _Converter.Convert(Write("a.vmdk", Text), Output));
         }
         Assert.False(File.Exists(Output));
+        Assert.Throws<EndOfStreamException>(() => _Converter.Convert(Write("b.vmdk", "RW 9 FLAT \"b.vmdk\""), Output));
+        File.Open(Output, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
     }
 }
