@@ -110,8 +110,8 @@ namespace Torrenix.VmdkConvert {
                     QueryPerformanceCounter(out Finish);
 
                     // Convert the time difference between the two clock values to seconds and divide by the sectors copied to arrive
-                    // at a sector-by-sector performance value. The equation's rather ugly, but trust me, it works.
-                    _SecondsPerSector = (((double)(Finish - Start)) / ((double)Frequency)) / ((double)Math.Min(_BlockSize, VmdkInfo.Capacity - Sector));
+                    // at a sector-by-sector performance value.
+                    _SecondsPerSector = (double)(Finish - Start) / Frequency / Math.Min(_BlockSize, VmdkInfo.Capacity - Sector);
                     // Record the number of sectors copied so far
                     _ConvertedSectors = Math.Min(Sector + _BlockSize, VmdkInfo.Capacity);
                 }
